@@ -89,7 +89,7 @@ namespace SameSeriesVoucherProcessor.Tests
         /// fields follow.
         /// </summary>
         protected static string Mapping(string user, string provider, params string[] providerFields) =>
-            string.Join("~|~", new[] { "C-" + user, "Company " + user, "2026", "B1", user, "secret", provider, "/opt/erp" }
+            string.Join(GlobalConst.FLD_SEPARATOR, new[] { "C-" + user, "Company " + user, "2026", "B1", user, "secret", provider, "/opt/erp" }
                 .Concat(providerFields));
 
         protected void StartWorker()
