@@ -9,6 +9,12 @@ trap 'kill $pids 2>/dev/null || true' EXIT
 
 start_prosody() {
     mkdir -p stubs/prosody-data
+    # prosody's certificate for localhost, trusted by Mono for this user
+    if [ ! -f stubs/prosody-data/localhost.crt ]; then
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+            -keyout stubs/prosody-data/localhost.key -out stubs/prosody-data/localhost.crt 2>/dev/null
+    fi
+    cert-sync --quiet --user stubs/prosody-data/localhost.crt
     prosody --config stubs/prosody.cfg.lua > stubs/prosody-data/prosody.log 2>&1 &
     pids="$pids $!"
     for _ in $(seq 50); do

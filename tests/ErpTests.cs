@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace SameSeriesVoucherProcessor.Tests
@@ -43,9 +45,9 @@ namespace SameSeriesVoucherProcessor.Tests
             string receiver = Path.Combine(company, "SameSeries", "DataReceiver.txt");
 
             string id = Guid.NewGuid().ToString();
-            File.WriteAllLines(receiver, new[] { "u-retry,first " + id, "no comma " + id, "u-retry,second " + id });
+            File.WriteAllLines(receiver, new[] { "u-retry,first " + id, "no comma " + id, "u-retry,second, with comma " + id });
 
-            WaitFor(() => ReadShared(ErpFile).Contains($"C-u-retry|2026|{Root}|second {id}"), "both lines at the ERP", 30);
+            WaitFor(() => ReadShared(ErpFile).Contains($"C-u-retry|2026|{Root}|second, with comma {id}"), "both lines at the ERP", 30);
             Assert.Contains($"C-u-retry|2026|{Root}|first {id}", ReadShared(ErpFile));
             Assert.Contains("|Invalid line format removed: no comma " + id, Log);
             WaitFor(() => ReadShared(receiver) == "", "an empty DataReceiver.txt");
@@ -54,6 +56,21 @@ namespace SameSeriesVoucherProcessor.Tests
             WaitForLog("|No DB info found for user u-unknown");
             WaitForLog("|Processing failed for u-unknown, will retry later.");
             WaitFor(() => ReadShared(receiver).Contains("u-unknown,kept " + id), "the unknown user's line kept");
+
+            // The next retry finds DataReceiver.txt locked once the line is taken out: the line stays
+            // in the moved file. The Worker waits for its user map, held here, in between.
+            string sameSeries = Path.GetDirectoryName(receiver);
+            object userMap = typeof(SameSeriesVoucherService.Worker)
+                .GetField("xmppUserInfoMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Worker);
+            FileStream locked;
+            lock (userMap)
+            {
+                WaitFor(() => Directory.GetFiles(sameSeries, "DataReceiver.txt*.tmp").Any(), "DataReceiver.txt moved");
+                locked = new FileStream(receiver, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            using (locked)
+                WaitForLog("|Could not write unprocessed lines back to " + receiver);
+            Assert.Equal(new[] { "u-unknown,kept " + id }, File.ReadAllLines(Directory.GetFiles(sameSeries, "DataReceiver.txt*.tmp").Single()));
         }
     }
 }

@@ -121,7 +121,7 @@ namespace SameSeriesVoucherProcessor.Tests
         /// </summary>
         protected XmppClient ConnectPeer()
         {
-            peer = new XmppClient(hostname: "localhost", username: "mapp-user", password: "secret", port: 5222, tls: false);
+            peer = new XmppClient(hostname: "localhost", username: "mapp-user", password: "secret", port: 5222, tls: true);
             peer.Connect();
             peer.Message += (s, e) => PeerMessages.Enqueue(e);
             return peer;

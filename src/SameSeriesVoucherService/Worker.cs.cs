@@ -355,8 +355,12 @@ namespace SameSeriesVoucherService
 
         private void LoadAllDataPaths()
         {
-            LoadPathsFromFile("Datapath.txt");
-            LoadPathsFromFile("SharedFolderPath.txt");
+            // Both path files' watchers reload, so reloads take turns with _dataPaths
+            lock (_dataPaths)
+            {
+                LoadPathsFromFile("Datapath.txt");
+                LoadPathsFromFile("SharedFolderPath.txt");
+            }
         }
 
         private void SetupMasterPathWatchers()
@@ -420,11 +424,21 @@ namespace SameSeriesVoucherService
                 ctx.ReceiverWatcher?.Dispose();
             }
 
-            foreach (var client in connectedClients.Values)
+            lock (pingTimers)
             {
-                try { client.Close(); client.Dispose(); } catch { }
+                foreach (var timer in pingTimers.Values)
+                    timer.Dispose();
+                pingTimers.Clear();
             }
-            connectedClients.Clear();
+
+            lock (connectedClients)
+            {
+                foreach (var client in connectedClients.Values)
+                {
+                    try { client.Close(); client.Dispose(); } catch { }
+                }
+                connectedClients.Clear();
+            }
 
             Log("Service", "Service stopped.");
         }
@@ -804,6 +818,13 @@ namespace SameSeriesVoucherService
                                 retriesOpen--;
                             }
                         }
+
+                        if (!opened)
+                        {
+                            File.WriteAllLines(tempFile, failedEntries);
+                            Log("WARN", $"Could not write failed entries back to {ctx.SenderFile}; they are kept in {tempFile}");
+                            return;
+                        }
                     }
 
                     try
@@ -907,7 +928,7 @@ namespace SameSeriesVoucherService
 
 
                     // ----------- PROCESS FIRST ENTRY ------------
-                    string[] data = firstEntry.Split(',');
+                    string[] data = firstEntry.Split(new[] { ',' }, 2);
                     if (data.Length < 2)
                     {
                         Log("ERROR", "Invalid line format removed: " + firstEntry);
@@ -934,6 +955,7 @@ namespace SameSeriesVoucherService
                     if (remaining.Count > 0)
                     {
                         int openRetry = 5;
+                        bool written = false;
 
                         while (openRetry-- > 0)
                         {
@@ -950,12 +972,20 @@ namespace SameSeriesVoucherService
                                         sw.WriteLine(r);
                                 }
 
+                                written = true;
                                 break; // success
                             }
                             catch (IOException)
                             {
                                 Thread.Sleep(100); // wait and retry
                             }
+                        }
+
+                        if (!written)
+                        {
+                            File.WriteAllLines(tempFile, remaining);
+                            Log("WARN", $"Could not write unprocessed lines back to {ctx.ReceiverFile}; they are kept in {tempFile}");
+                            tempFile = null; // not deleted below
                         }
                     }
                 }
@@ -1058,6 +1088,7 @@ namespace SameSeriesVoucherService
                     string password = sender.Password; // keep password for reconnect
                     Log("INFO", "XMPP user " + fromUser + " disconnected. Reconnecting...");
 
+                    sender.Dispose();
                     ConnectXmppUser(fromUser, password);
 
                     lock (connectedClients)
@@ -1143,9 +1174,13 @@ namespace SameSeriesVoucherService
                         info.DbPassword = parts[10].Trim();
                     }
 
-                    xmppUserInfoMap[info.XMPPUser] = info;
+                    lock (xmppUserInfoMap)
+                        xmppUserInfoMap[info.XMPPUser] = info;
 
-                    if (!connectedClients.ContainsKey(info.XMPPUser))
+                    bool known;
+                    lock (connectedClients)
+                        known = connectedClients.ContainsKey(info.XMPPUser);
+                    if (!known)
                     {
                         ConnectXmppUser(info.XMPPUser, info.XMPPPwd);
                     }
@@ -1159,18 +1194,19 @@ namespace SameSeriesVoucherService
 
         private void ConnectXmppUser(string xmppUser, string password)
         {
+            XmppClient client = null;
             try
             {
                 if (string.IsNullOrEmpty(xmppHost))
                 {
                     LoadXMPPConfigFromAPI();
                 }
-                var client = new XmppClient(
+                client = new XmppClient(
                hostname: xmppHost,         // ✅ Server IP / Hostname
                username: xmppUser,         // ✅ XMPP Username
                password: password,         // ✅ XMPP Password
                port: xmppPort,             // ✅ Openfire port
-               tls: false
+               tls: true
              );
 
                 // ✅ Connect to XMPP server
@@ -1196,13 +1232,15 @@ namespace SameSeriesVoucherService
                     };
                 };
 
-                connectedClients[xmppUser] = client;
+                lock (connectedClients)
+                    connectedClients[xmppUser] = client;
 
                 Log("Service", "Connected XMPP user: " + xmppUser);
                 StartPingTimer(xmppUser, password, client);
             }
             catch (Exception ex)
             {
+                client?.Dispose();
                 Log("Error", "Failed to connect XMPP user " + xmppUser + ": " + ex.Message);
                 ScheduleReconnect(xmppUser, password);
             }
@@ -1210,9 +1248,6 @@ namespace SameSeriesVoucherService
 
         private void StartPingTimer(string xmppUser, string password, XmppClient client)
         {
-            if (pingTimers.ContainsKey(xmppUser))
-                return;
-
             var timer = new System.Threading.Timer(_ =>
             {
                 try
@@ -1235,7 +1270,13 @@ namespace SameSeriesVoucherService
 
             }, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
 
-            pingTimers[xmppUser] = timer;
+            lock (pingTimers)
+            {
+                // A timer left from an earlier connection pings the old client, so it goes
+                if (pingTimers.TryGetValue(xmppUser, out var oldTimer))
+                    oldTimer.Dispose();
+                pingTimers[xmppUser] = timer;
+            }
         }
 
         private void ScheduleReconnect(string xmppUser, string password)
@@ -1245,21 +1286,27 @@ namespace SameSeriesVoucherService
                 try
                 {
                     // REMOVE both client and timer so ping timer won't keep sending messages
-                    if (connectedClients.ContainsKey(xmppUser))
+                    lock (connectedClients)
                     {
-                        try
+                        if (connectedClients.ContainsKey(xmppUser))
                         {
-                            connectedClients[xmppUser].Close();
-                            connectedClients[xmppUser].Dispose();
+                            try
+                            {
+                                connectedClients[xmppUser].Close();
+                                connectedClients[xmppUser].Dispose();
+                            }
+                            catch { /* ignore */ }
+                            connectedClients.Remove(xmppUser);
                         }
-                        catch { /* ignore */ }
-                        connectedClients.Remove(xmppUser);
                     }
 
-                    if (pingTimers.ContainsKey(xmppUser))
+                    lock (pingTimers)
                     {
-                        pingTimers[xmppUser].Dispose();
-                        pingTimers.Remove(xmppUser);
+                        if (pingTimers.ContainsKey(xmppUser))
+                        {
+                            pingTimers[xmppUser].Dispose();
+                            pingTimers.Remove(xmppUser);
+                        }
                     }
 
                     // small backoff before reconnecting
@@ -1523,10 +1570,13 @@ namespace SameSeriesVoucherService
                 dynamic objFI = null, objFI1 = null;
 
 
-                if (!xmppUserInfoMap.TryGetValue(fromXmppUser.ToLower(), out compinfo))
+                lock (xmppUserInfoMap)
                 {
-                    Log("Error", "No DB info found for user " + fromXmppUser);
-                    return false;
+                    if (!xmppUserInfoMap.TryGetValue(fromXmppUser.ToLower(), out compinfo))
+                    {
+                        Log("Error", "No DB info found for user " + fromXmppUser);
+                        return false;
+                    }
                 }
 
                 try

@@ -1,9 +1,11 @@
 // Replaces the Sharp.Xmpp package, which is not served here, with the members that the Worker
-// calls. It speaks XMPP over plain TCP: opens the stream, logs in with SASL PLAIN, binds a
+// calls. It speaks XMPP over TCP: opens the stream, with tls turns it into TLS through STARTTLS
+// (the server's certificate is checked as the system does), logs in with SASL PLAIN, binds a
 // resource, sends initial presence, then reads incoming stanzas on a thread of its own.
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
@@ -90,19 +92,36 @@ namespace Sharp.Xmpp.Client
         }
 
         /// <summary>
-        /// Logs in and binds a resource; throws when the server can't be reached or refuses the login.
+        /// Logs in and binds a resource; throws when the server can't be reached, offers no TLS while
+        /// tls is set, or refuses the login.
         /// </summary>
         public void Connect()
         {
-            if (tls)
-                throw new NotSupportedException("TLS is not supported; connect with tls: false.");
-
             tcp = new TcpClient();
             tcp.Connect(hostname, port);
             tcp.ReceiveTimeout = 30000;
             stream = tcp.GetStream();
 
-            OpenStream();
+            XElement features = OpenStream();
+            if (tls)
+            {
+                if (!features.Elements().Any(e => e.Name.LocalName == "starttls"))
+                {
+                    Close();
+                    throw new AuthenticationException("XMPP server " + hostname + " offers no TLS.");
+                }
+                Write("<starttls xmlns='urn:ietf:params:xml:ns:xmpp-tls'/>");
+                if (ReadElement()?.Name.LocalName != "proceed")
+                {
+                    Close();
+                    throw new AuthenticationException("XMPP server " + hostname + " refused TLS.");
+                }
+                var ssl = new SslStream(stream);
+                stream = ssl;
+                ssl.AuthenticateAsClient(hostname);
+                OpenStream();
+            }
+
             string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes("\0" + username + "\0" + Password));
             Write("<auth xmlns='urn:ietf:params:xml:ns:xmpp-sasl' mechanism='PLAIN'>" + credentials + "</auth>");
             XElement answer = ReadElement();
@@ -143,7 +162,7 @@ namespace Sharp.Xmpp.Client
 
         public void Close()
         {
-            if (stream == null)
+            if (tcp == null)
                 return;
             try
             {
@@ -182,16 +201,18 @@ namespace Sharp.Xmpp.Client
         }
 
         /// <summary>
-        /// Starts a new stream, as at the beginning and after a SASL login, and reads up to its features.
+        /// Starts a new stream, as at the beginning and after STARTTLS or a SASL login, and returns its features.
         /// </summary>
-        private void OpenStream()
+        private XElement OpenStream()
         {
             Write("<?xml version='1.0'?><stream:stream to='" + hostname +
                   "' xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' version='1.0'>");
             reader = XmlReader.Create(stream, new XmlReaderSettings { CloseInput = false });
             reader.MoveToContent();
-            if (ReadElement()?.Name.LocalName != "features")
+            XElement features = ReadElement();
+            if (features?.Name.LocalName != "features")
                 throw new IOException("XMPP server sent no stream features.");
+            return features;
         }
 
         /// <summary>
