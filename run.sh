@@ -9,9 +9,10 @@ trap 'kill $pids 2>/dev/null || true' EXIT
 
 start_prosody() {
     mkdir -p stubs/prosody-data
-    # prosody's certificate for localhost, trusted by Mono for this user
+    # prosody's certificate for localhost, trusted by Mono for this user; a subject of its own keeps
+    # Mono from taking an older one of this user's for its issuer
     if [ ! -f stubs/prosody-data/localhost.crt ]; then
-        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+        openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/OU=$(date +%s%N)" -addext subjectAltName=DNS:localhost \
             -keyout stubs/prosody-data/localhost.key -out stubs/prosody-data/localhost.crt 2>/dev/null
     fi
     cert-sync --quiet --user stubs/prosody-data/localhost.crt
