@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace SameSeriesVoucherProcessor.Tests
@@ -57,20 +55,10 @@ namespace SameSeriesVoucherProcessor.Tests
             WaitForLog("|Processing failed for u-unknown, will retry later.");
             WaitFor(() => ReadShared(receiver).Contains("u-unknown,kept " + id), "the unknown user's line kept");
 
-            // The next retry finds DataReceiver.txt locked once the line is taken out: the line stays
-            // in the moved file. The Worker waits for its user map, held here, in between.
-            string sameSeries = Path.GetDirectoryName(receiver);
-            object userMap = typeof(SameSeriesVoucherService.Worker)
-                .GetField("xmppUserInfoMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Worker);
-            FileStream locked;
-            lock (userMap)
-            {
-                WaitFor(() => Directory.GetFiles(sameSeries, "DataReceiver.txt*.tmp").Any(), "DataReceiver.txt moved");
-                locked = new FileStream(receiver, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            }
-            using (locked)
-                WaitForLog("|Could not write unprocessed lines back to " + receiver);
-            Assert.Equal(new[] { "u-unknown,kept " + id }, File.ReadAllLines(Directory.GetFiles(sameSeries, "DataReceiver.txt*.tmp").Single()));
+            // The next retry finds DataReceiver.txt locked when it writes the line back: the line
+            // stays in the moved file. The Worker waits for its user map in between.
+            Assert.Equal(new[] { "u-unknown,kept " + id },
+                LinesKeptWhileLocked(receiver, "xmppUserInfoMap", "|Could not write unprocessed lines back to " + receiver));
         }
     }
 }

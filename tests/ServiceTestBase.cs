@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Sharp.Xmpp.Client;
 using Xunit;
@@ -71,6 +72,29 @@ namespace SameSeriesVoucherProcessor.Tests
         }
 
         protected void WaitForLog(string text, int seconds = 20) => WaitFor(() => Log.Contains(text), text, seconds);
+
+        /// <summary>
+        /// Holds the Worker's private map workerField, which it takes between moving file's lines
+        /// out (after start) and writing them back, locks file meanwhile, and once logText is logged
+        /// returns the lines kept in the moved file.
+        /// </summary>
+        protected string[] LinesKeptWhileLocked(string file, string workerField, string logText, Action start = null)
+        {
+            string folder = Path.GetDirectoryName(file);
+            string moved = Path.GetFileName(file) + "*.tmp";
+            object map = typeof(SameSeriesVoucherService.Worker)
+                .GetField(workerField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Worker);
+            FileStream locked;
+            lock (map)
+            {
+                start?.Invoke();
+                WaitFor(() => Directory.GetFiles(folder, moved).Any(), Path.GetFileName(file) + " moved");
+                locked = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            using (locked)
+                WaitForLog(logText);
+            return File.ReadAllLines(Directory.GetFiles(folder, moved).Single());
+        }
 
         /// <summary>
         /// A company folder listed in Datapath.txt, with these UserMapping.txt lines.

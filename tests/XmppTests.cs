@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -60,22 +59,12 @@ namespace SameSeriesVoucherProcessor.Tests
             WaitForLog("|Removed invalid line format: bad|line");
             WaitFor(() => ReadShared(sender).Contains("sale|u-offline|V-2"), "the unsent line back in DataSender.txt");
 
-            // A DataSender.txt locked once its lines are taken out: the unsent line stays in the moved
-            // file. The Worker waits for its client map, held here, in between.
-            string sameSeries = Path.GetDirectoryName(sender);
-            object clients = typeof(SameSeriesVoucherService.Worker)
-                .GetField("connectedClients", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Worker);
+            // A DataSender.txt locked when the unsent line is written back: the line stays in the
+            // moved file. The Worker waits for its client map in between.
             Thread.Sleep(600); // past the watcher's half-second debounce
-            FileStream locked;
-            lock (clients)
-            {
-                File.WriteAllText(sender, "sale|u-offline|V-3" + Environment.NewLine);
-                WaitFor(() => Directory.GetFiles(sameSeries, "DataSender.txt*.tmp").Any(), "DataSender.txt moved");
-                locked = new FileStream(sender, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-            }
-            using (locked)
-                WaitForLog("|Could not write failed entries back to " + sender);
-            Assert.Equal(new[] { "sale|u-offline|V-3" }, File.ReadAllLines(Directory.GetFiles(sameSeries, "DataSender.txt*.tmp").Single()));
+            Assert.Equal(new[] { "sale|u-offline|V-3" },
+                LinesKeptWhileLocked(sender, "connectedClients", "|Could not write failed entries back to " + sender,
+                    () => File.WriteAllText(sender, "sale|u-offline|V-3" + Environment.NewLine)));
         }
     }
 }
