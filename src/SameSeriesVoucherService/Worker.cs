@@ -938,7 +938,7 @@ namespace SameSeriesVoucherService
                         string xmppUser = data[0].Trim();
                         string message = data[1].Trim();
 
-                        bool processed = OnMessageReceived2(xmppUser, message);
+                        bool processed = ProcessQueuedMessage(xmppUser, message);
 
                         if (!processed)
                         {
@@ -1562,7 +1562,7 @@ namespace SameSeriesVoucherService
             }
         }
 
-        private bool OnMessageReceived2(string fromXmppUser, string message)
+        private bool ProcessQueuedMessage(string fromXmppUser, string message)
         {
             try
             {
