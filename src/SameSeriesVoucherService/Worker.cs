@@ -1144,7 +1144,7 @@ namespace SameSeriesVoucherService
                     {
                         continue;
                     }
-                    var parts = line.Split(new[] { "~|~" }, StringSplitOptions.None);
+                    var parts = line.Split(new[] { GlobalConst.FLD_SEPARATOR }, StringSplitOptions.None);
                     if (parts.Length < 9)
                     {
                         continue;
@@ -1163,11 +1163,11 @@ namespace SameSeriesVoucherService
                         DataPathRoot = ctx.CompanyRootPath   // 🔗 LINK DBs TO THIS PATH
                     };
 
-                    if (info.Provider == 1)
+                    if (info.Provider == GlobalConst.DB_JET)
                     {
                         info.DataPath = parts[8].Trim();
                     }
-                    else if (info.Provider == 2 && parts.Length >= 11)
+                    else if (info.Provider == GlobalConst.DB_MSSQL && parts.Length >= 11)
                     {
                         info.ServerName = parts[8].Trim();
                         info.UserName = parts[9].Trim();
@@ -1443,11 +1443,11 @@ namespace SameSeriesVoucherService
                         return;
                     }
 
-                    if (compinfo.Provider == 1)
+                    if (compinfo.Provider == GlobalConst.DB_JET)
                     {
                         objFI.openDB(compinfo.BusyPath, compinfo.DataPath, compinfo.CompCode, compinfo.FinYear);
                     }
-                    else if (compinfo.Provider == 2)
+                    else if (compinfo.Provider == GlobalConst.DB_MSSQL)
                     {
                         objFI.OpenCSDBForYear(
                             compinfo.BusyPath,
@@ -1589,11 +1589,11 @@ namespace SameSeriesVoucherService
                         return false;
                     }
 
-                    if (compinfo.Provider == 1)
+                    if (compinfo.Provider == GlobalConst.DB_JET)
                     {
                         objFI.openDB(compinfo.BusyPath, compinfo.DataPath, compinfo.CompCode, compinfo.FinYear);
                     }
-                    else if (compinfo.Provider == 2)
+                    else if (compinfo.Provider == GlobalConst.DB_MSSQL)
                     {
                         objFI.OpenCSDBForYear(
                             compinfo.BusyPath,
