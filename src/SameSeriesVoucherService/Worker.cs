@@ -1107,7 +1107,7 @@ namespace SameSeriesVoucherService
                     }
                 }
 
-                sender.SendMessage((Jid)toJid, msg);
+                sender.SendMessage(toJid, msg);
                 return true;
             }
             catch (ObjectDisposedException ex)
@@ -1160,7 +1160,7 @@ namespace SameSeriesVoucherService
                         XMPPPwd = parts[5].Trim(),
                         Provider = Text2Int(parts[6].Trim()),
                         BusyPath = parts[7].Trim(),
-                        DataPathRoot = ctx.CompanyRootPath   // 🔗 LINK DBs TO THIS PATH
+                        DataPathRoot = ctx.CompanyRootPath   // LINK DBs TO THIS PATH
                     };
 
                     if (info.Provider == GlobalConst.DB_JET)
@@ -1202,14 +1202,14 @@ namespace SameSeriesVoucherService
                     LoadXMPPConfigFromAPI();
                 }
                 client = new XmppClient(
-               hostname: xmppHost,         // ✅ Server IP / Hostname
-               username: xmppUser,         // ✅ XMPP Username
-               password: password,         // ✅ XMPP Password
-               port: xmppPort,             // ✅ Openfire port
+               hostname: xmppHost,         // Server IP / Hostname
+               username: xmppUser,         // XMPP Username
+               password: password,         // XMPP Password
+               port: xmppPort,             // Openfire port
                tls: true
              );
 
-                // ✅ Connect to XMPP server
+                // Connect to XMPP server
                 client.Connect();
 
                 client.Message += (s, e) =>
@@ -1229,7 +1229,7 @@ namespace SameSeriesVoucherService
                     catch (Exception ex)
                     {
                         Log("Error", "Error handling message for " + xmppUser + ": " + ex.Message);
-                    };
+                    }
                 };
 
                 lock (connectedClients)
@@ -1376,8 +1376,7 @@ namespace SameSeriesVoucherService
         {
             try
             {
-                dynamic obj = Interaction.CreateObject("Busy2L21.CFixedInterface1", "");
-                return obj;
+                return Interaction.CreateObject("Busy2L21.CFixedInterface1", "");
             }
             catch (Exception ex)
             {
@@ -1391,8 +1390,7 @@ namespace SameSeriesVoucherService
         {
             try
             {
-                dynamic obj = Interaction.CreateObject("Busy2L21.CFixedInterface", "");
-                return obj;
+                return Interaction.CreateObject("Busy2L21.CFixedInterface", "");
             }
             catch (Exception ex)
             {
